@@ -1,0 +1,6 @@
+namespace EnrollmentApp.Components.Form;
+
+public class FormStepInfo
+{
+    public int CurrentStep { get; set; } = 1;
+}

@@ -1,0 +1,11 @@
+using MudBlazor;
+
+namespace EnrollmentApp.Dialogs;
+
+public static class GlobalDialogOptions
+{
+    public static readonly DialogOptions Modal = new()
+    {
+        DisableBackdropClick = true,
+    };
+}

@@ -1,0 +1,3 @@
+namespace EnrollmentApp.Localization.Components;
+
+public abstract class ComponentsLocale;

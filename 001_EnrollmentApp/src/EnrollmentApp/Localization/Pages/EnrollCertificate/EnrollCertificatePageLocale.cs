@@ -1,0 +1,3 @@
+namespace EnrollmentApp.Localization.Pages.EnrollCertificate;
+
+public abstract class EnrollCertificatePageLocale;

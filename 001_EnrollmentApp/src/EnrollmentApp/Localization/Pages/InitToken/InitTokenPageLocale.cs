@@ -1,0 +1,3 @@
+namespace EnrollmentApp.Localization.Pages.InitToken;
+
+public abstract class InitTokenPageLocale;

@@ -1,0 +1,3 @@
+namespace EnrollmentApp.Localization.Pages.Login;
+
+public abstract class LoginPageLocale;

@@ -1,0 +1,3 @@
+namespace EnrollmentApp.Localization.Pages.Main;
+
+public abstract class MainPageLocale;

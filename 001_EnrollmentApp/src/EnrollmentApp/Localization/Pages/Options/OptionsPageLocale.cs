@@ -1,0 +1,3 @@
+namespace EnrollmentApp.Localization.Pages.Options;
+
+public abstract class OptionsPageLocale;

@@ -1,0 +1,3 @@
+namespace EnrollmentApp.Localization.Shared;
+
+public abstract class SharedLocale;

@@ -1,0 +1,9 @@
+namespace EnrollmentApp.Core.OS
+{
+    public enum SupportedOS
+    {
+        None,
+        Windows,
+        MacCatalyst,
+    }
+}

@@ -1,0 +1,7 @@
+namespace EnrollmentApp.Core.Pkcs;
+
+public interface IPkcsLibraryResolver
+{
+    string GetIDPrimeLibraryFilePath();
+    string GetTokenLibraryFilePath();
+}

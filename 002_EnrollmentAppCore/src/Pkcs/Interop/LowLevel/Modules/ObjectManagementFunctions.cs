@@ -1,0 +1,6 @@
+using Net.Pkcs11Interop.Common;
+using EnrollmentApp.Core.Pkcs.Interop.LowLevel.Objects;
+
+namespace EnrollmentApp.Core.Pkcs.Interop.LowLevel.Modules
+{
+}
