@@ -2,6 +2,7 @@ using EnrollmentApp.Core.Authentication;
 using EnrollmentApp.Core.Certificates.Api;
 using EnrollmentApp.Core.Certificates.Api.Models;
 using EnrollmentApp.Core.Certificates.Models;
+using EnrollmentApp.Core.Models;
 
 using Microsoft.Extensions.Logging;
 

@@ -167,8 +167,8 @@ public class AppPkcsTokenDevice
                 attributes = new List<IObjectAttribute>(3)
                 {
                     factory.Create(CKA.CKA_KEY_TYPE, CKK.CKK_RSA),
-                    factory.Create(CKA.CKA_MODULUS, keyParameters.Modulus.ToByteArray()),
-                    factory.Create(CKA.CKA_PUBLIC_EXPONENT, keyParameters.Exponent.ToByteArray())
+                    factory.Create(CKA.CKA_MODULUS, keyParameters.Modulus.ToByteArrayUnsigned()),
+                    factory.Create(CKA.CKA_PUBLIC_EXPONENT, keyParameters.Exponent.ToByteArrayUnsigned())
                 };
                 break;
             case ECKeyParameters:
@@ -912,7 +912,7 @@ public class AppPkcsTokenDevice
                 return TokenInitializationResult.Fail((PasswordProblem)(ulong)e.RV);
             
             return Enum.IsDefined(typeof(InitializationFailure), (int)e.RV)
-                ? TokenInitializationResult.Fail(e.RV)
+                ? TokenInitializationResult.Fail((InitializationFailure)(int)e.RV)
                 : TokenInitializationResult.Failure;
         }
 

@@ -1,6 +1,5 @@
 using EnrollmentApp.Core.OS;
 using EnrollmentApp.Core.Pkcs.Interop;
-using EnrollmentApp.Core.Pkcs.Interop.Exceptions;
 using EnrollmentApp.Core.Pkcs.Interop.Factories;
 using EnrollmentApp.Core.Pkcs.Vendor;
 using Microsoft.Extensions.Logging;

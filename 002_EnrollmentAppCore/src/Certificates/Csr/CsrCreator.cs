@@ -81,7 +81,7 @@ namespace EnrollmentApp.Core.Certificates.Csr
 
         public string GenerateCsr(CsrProperties properties)
         {
-            if (_keyPair.Type != PkcsKeyType.Rsa)
+            if (_keyPair.Type != KeyPairType.RSA)
                 throw new NotImplementedException();
             
             var signatureAlgorithm = PkcsObjectIdentifiers.Sha512WithRsaEncryption.Id;

@@ -1,4 +1,3 @@
-using EnrollmentApp.Core.Pkcs.Objects.Initialization;
 using Net.Pkcs11Interop.HighLevelAPI;
 
 namespace EnrollmentApp.Core.Pkcs.Interop.HighLevel

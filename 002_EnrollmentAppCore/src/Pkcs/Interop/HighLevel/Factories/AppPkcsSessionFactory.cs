@@ -1,4 +1,3 @@
-using EnrollmentApp.Core.Pkcs.Interop.HighLevel.ApiExtensions;
 using EnrollmentApp.Core.Pkcs.Interop.LowLevel.Implementation;
 using Net.Pkcs11Interop.Common;
 using Net.Pkcs11Interop.HighLevelAPI;

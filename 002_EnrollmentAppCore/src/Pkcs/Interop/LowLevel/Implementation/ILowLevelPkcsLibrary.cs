@@ -1,5 +1,4 @@
 using System;
-using EnrollmentApp.Core.Pkcs.Interop.LowLevel.Sessions;
 using Net.Pkcs11Interop.Common;
 
 namespace EnrollmentApp.Core.Pkcs.Interop.LowLevel.Implementation

@@ -1,0 +1,6 @@
+namespace EnrollmentApp.Core.Certificates.Api.Models
+{
+    public class CsrUpcSettingsResponse : ApiResponse<CsrSettingsUpcCsrData>
+    {
+    }
+}
