@@ -1,6 +1,5 @@
 using System.Runtime.ExceptionServices;
 using CommunityToolkit.Maui;
-using CommunityToolkit.Maui.Markup;
 using EnrollmentApp.Certificates;
 using EnrollmentApp.Core.Authentication;
 using EnrollmentApp.Core.Certificates;
@@ -90,9 +89,9 @@ public static class MauiProgram
             {
                 MinLength = 8,
                 MaxLength = 32,
-                Numeric = TokenPinPolicyRuleState.RequireAtLeastOne,
-                Uppercase = TokenPinPolicyRuleState.RequireAtLeastOne,
-                Lowercase = TokenPinPolicyRuleState.RequireAtLeastOne,
+                Numeric = TokenPinPolicyRuleState.Mandatory,
+                Uppercase = TokenPinPolicyRuleState.Mandatory,
+                Lowercase = TokenPinPolicyRuleState.Mandatory,
             };
             // This also is very hardcodedly hardcoded.
             options.DefaultDigitalSignaturePUK = "000000";

@@ -37,7 +37,7 @@ public class DeviceSelector : ComponentBase
 
     protected IList<AppPkcsTokenDevice>? InternalDevices => Devices ?? State!.TokenDevices;
 
-    protected Task<IEnumerable<AppPkcsTokenDevice>> SearchDevices(string? input)
+    protected Task<IEnumerable<AppPkcsTokenDevice>> SearchDevices(string? input, CancellationToken cancellationToken)
     {
         if (InternalDevices is null)
         {
@@ -71,7 +71,7 @@ public class DeviceSelector : ComponentBase
         builder.AddComponentParameter(2, "Label", (string)Localizer["DeviceSelector_Label"]);
         builder.AddComponentParameter(3, "ToStringFunc", new Func<AppPkcsTokenDevice, string?>(DeviceToString));
         builder.AddComponentParameter(4, "Variant", Variant.Text);
-        builder.AddComponentParameter(5, "SearchFunc", new Func<string?, Task<IEnumerable<AppPkcsTokenDevice>>>(SearchDevices));
+        builder.AddComponentParameter(5, "SearchFunc", new Func<string?, CancellationToken, Task<IEnumerable<AppPkcsTokenDevice>>>(SearchDevices));
         builder.AddComponentParameter(6, "Strict", false);
         builder.AddComponentParameter(7, "ResetValueOnEmptyText", true);
         builder.AddComponentParameter(8, "Value", SelectedDevice);

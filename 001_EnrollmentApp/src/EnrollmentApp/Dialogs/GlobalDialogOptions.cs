@@ -6,6 +6,6 @@ public static class GlobalDialogOptions
 {
     public static readonly DialogOptions Modal = new()
     {
-        DisableBackdropClick = true,
+        BackdropClick = false,
     };
 }

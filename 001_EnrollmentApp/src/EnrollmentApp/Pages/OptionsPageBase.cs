@@ -1,9 +1,7 @@
 using EnrollmentApp.Core.Certificates;
 using EnrollmentApp.Core.Certificates.Models;
-using EnrollmentApp.Core.Models.Authentication;
 using EnrollmentApp.Core.Pkcs;
 using EnrollmentApp.Dialogs;
-using EnrollmentApp.Localization.Pages.Dashboard;
 using EnrollmentApp.Localization.Pages.Options;
 using EnrollmentApp.Localization.Shared;
 using EnrollmentApp.Pages.Dialogs;
@@ -23,7 +21,6 @@ using EnrollmentApp.Core;
 using EnrollmentApp.Certificates;
 using CommunityToolkit.Maui.Storage;
 using System.Threading;
-using CommunityToolkit.Maui.Extensions;
 
 namespace EnrollmentApp.Pages
 {
@@ -278,7 +275,7 @@ namespace EnrollmentApp.Pages
                 return;
             }
 
-            var tokenKeyPair = await SelectedDevice.GenerateTokenKeyPairAsync(pin!, KeyPairType.Encryption);
+            var tokenKeyPair = await SelectedDevice.GenerateTokenKeyPairAsync(pin!, KeyPairType.RSA);
 
             List<DerObjectIdentifier> dnValues = 
             [

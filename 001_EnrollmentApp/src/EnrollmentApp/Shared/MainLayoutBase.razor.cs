@@ -18,7 +18,7 @@ public class MainLayoutBase : LayoutComponentBase
     {
         MainTheme = new()
         {
-            Palette = new PaletteLight()
+            PaletteLight = new PaletteLight()
             {
                 Primary = "#1e6568",
             },
