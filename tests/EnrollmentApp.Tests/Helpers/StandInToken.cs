@@ -27,7 +27,7 @@ public sealed class StandInToken : IDisposable
     static StandInToken()
     {
         // Pkcs11Interop asks for "libdl", which glibc ships only as libdl.so.2.
-        NativeLibrary.SetDllImportResolver(typeof(Platform).Assembly, (name, assembly, path) =>
+        NativeLibrary.SetDllImportResolver(typeof(Net.Pkcs11Interop.Common.Platform).Assembly, (name, assembly, path) =>
             name == "libdl" ? NativeLibrary.Load("libdl.so.2") : IntPtr.Zero);
     }
 
