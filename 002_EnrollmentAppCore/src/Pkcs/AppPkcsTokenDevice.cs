@@ -584,7 +584,6 @@ public class AppPkcsTokenDevice
         }
     }
 
-    // Note: This does not delete private and public keys in all cases - Neither on SafeNetLunaCloud or CTKvdr
     public Task<bool> DeleteCertificateAsync(byte[] id, string pin)
     {
         try
