@@ -37,6 +37,7 @@ typedef struct { CK_BYTE major, minor; CK_FN fn[F_COUNT]; } CK_FUNCTION_LIST;
 #define CKU_USER 1UL
 #define CKF_RW_SESSION 0x2UL
 #define CKF_SERIAL_SESSION 0x4UL
+#define CKF_TOKEN_INITIALIZED 0x400UL
 #define UNAVAILABLE (~0UL)
 
 #define HW_TOKEN_OBJECT 0x80005002UL
@@ -77,7 +78,7 @@ static const CK_ULONG policy_ids[11] = { 0x80001202UL, 0x8000120FUL, 0x8000120AU
                                         0x8000120DUL, 0x80001214UL, 0x80001209UL, 0x80001216UL, 0x80001217UL, 0x80001203UL };
 static const CK_ULONG policies[2][11] = { { 6, 16, 2, 0, 0, 0, 0, 3, 3, 0, 0 }, { 6, 8, 2, 1, 1, 1, 0, 3, 3, 0, 0 } };
 
-/* Login state as the caller sees it, and as SoftHSM holds it. A logout only ends the caller's
+/* Login state as the caller sees it, and as SoftHSM holds it. A logout only ends the caller's user
    login: SoftHSM stays logged in, so handles of private objects stay valid as on the device, until
    another PIN or role is given. */
 static int logged_role = -1, backend_role = -1, open_sessions;
@@ -249,6 +250,26 @@ static CK_RV init_token(CK_ULONG slot, CK_BYTE *so_pin, CK_ULONG so_pin_len, CK_
     return backend->fn[F_INITTOKEN](slot, so_pin, so_pin_len, label);
 }
 
+/* Lists only slots with an initialized token: SoftHSM's spare slot for a new token is no device. */
+static CK_RV get_slot_list(CK_BYTE present, CK_ULONG *list, CK_ULONG *count)
+{
+    CK_ULONG all[16], n = 16, kept = 0;
+    CK_RV rv = backend->fn[F_GETSLOTLIST](present, all, &n);
+    if (rv != CKR_OK)
+        return rv;
+    for (CK_ULONG i = 0; i < n; i++) {
+        CK_ULONG info[64]; /* CK_TOKEN_INFO: its flags follow label, maker, model and serial (96 bytes) */
+        if (backend->fn[F_GETTOKENINFO](all[i], info) == CKR_OK && (info[12] & CKF_TOKEN_INITIALIZED))
+            all[kept++] = all[i];
+    }
+    if (list && *count < kept)
+        rv = CKR_BUFFER_TOO_SMALL;
+    else if (list)
+        memcpy(list, all, kept * sizeof *all);
+    *count = kept;
+    return rv;
+}
+
 static CK_RV find_objects_init(CK_ULONG session, CK_ATTRIBUTE *tmpl, CK_ULONG count)
 {
     if (!is_hw_feature(tmpl, count))
@@ -353,7 +374,10 @@ static CK_RV login(CK_ULONG session, CK_ULONG user_type, CK_BYTE *pin, CK_ULONG 
     if (logged_role >= 0)
         return CKR_USER_ALREADY_LOGGED_IN;
     CK_RV rv = CKR_OK;
-    if (backend_role != r || known_pin_len[r] != len || memcmp(known_pin[r], pin, len) != 0) {
+    /* Logging SoftHSM out would drop its private key handles; a PIN other than the known one is wrong. */
+    if (backend_role == r && known_pin_len[r] && (known_pin_len[r] != len || memcmp(known_pin[r], pin, len) != 0))
+        rv = CKR_PIN_INCORRECT;
+    else if (backend_role != r || known_pin_len[r] != len || memcmp(known_pin[r], pin, len) != 0) {
         if (backend_role >= 0)
             backend->fn[F_LOGOUT](session);
         backend_role = -1;
@@ -373,8 +397,10 @@ static CK_RV login(CK_ULONG session, CK_ULONG user_type, CK_BYTE *pin, CK_ULONG 
 
 static CK_RV logout(CK_ULONG session)
 {
-    (void)session;
-    /* As SoftHSM: a logout without a login is no error. */
+    /* As SoftHSM: a logout without a login is no error. An SO login, under which SoftHSM refuses
+       read-only sessions, ends in SoftHSM too. */
+    if (backend_role == role_index(CKU_SO) && backend->fn[F_LOGOUT](session) == CKR_OK)
+        backend_role = -1;
     logged_role = -1;
     return CKR_OK;
 }
@@ -404,6 +430,7 @@ CK_RV C_GetFunctionList(CK_FUNCTION_LIST **list)
         return rv;
     functions = *backend;
     functions.fn[F_INITIALIZE] = (CK_FN)initialize;
+    functions.fn[F_GETSLOTLIST] = (CK_FN)get_slot_list;
     functions.fn[F_OPENSESSION] = (CK_FN)open_session;
     functions.fn[F_CLOSESESSION] = (CK_FN)close_session;
     functions.fn[F_CLOSEALLSESSIONS] = (CK_FN)close_all_sessions;
@@ -429,27 +456,10 @@ CK_RV ETC_InitTokenInit(CK_ULONG slot, CK_BYTE *so_pin, CK_ULONG so_pin_len, CK_
     CK_RV rv = init_token(slot, so_pin, so_pin_len, label);
     if (rv == CKR_OK)
         rv = open_session(slot, CKF_RW_SESSION | CKF_SERIAL_SESSION, NULL, NULL, session);
-    if (rv == CKR_OK)
-        rv = login(*session, CKU_SO, so_pin, so_pin_len);
+    if (rv == CKR_OK && (rv = login(*session, CKU_SO, so_pin, so_pin_len)) != CKR_OK)
+        close_session(*session);
     objects[MAX_OBJECTS - 1].used = 0;
     return rv;
-}
-
-/* Sets the user PIN, checking the token password policy's length and longest numeric sequence. */
-CK_RV ETC_InitPIN(CK_ULONG session, CK_BYTE *pin, CK_ULONG pin_len, CK_ULONG retry_counter, CK_BYTE to_be_changed)
-{
-    (void)retry_counter;
-    (void)to_be_changed;
-    if (pin_len < policies[0][0] || pin_len > policies[0][1])
-        return CKR_PIN_LEN_RANGE;
-    CK_ULONG run = 1;
-    for (CK_ULONG i = 1; i < pin_len; i++) {
-        int ascending = pin[i] >= '1' && pin[i] <= '9' && pin[i - 1] == pin[i] - 1;
-        run = ascending ? run + 1 : 1;
-        if (run > policies[0][8])
-            return CKR_MAX_SEQUENCE;
-    }
-    return init_pin(session, pin, pin_len);
 }
 
 /* Ends the staged initialization: logs the SO out and closes its session. */
@@ -457,6 +467,27 @@ CK_RV ETC_InitTokenFinal(CK_ULONG session)
 {
     logout(session);
     return close_session(session);
+}
+
+/* Sets the user PIN, checking the token password policy's length and longest numeric sequence; a
+   refused PIN ends the staged initialization, so that it can start again with a corrected one. */
+CK_RV ETC_InitPIN(CK_ULONG session, CK_BYTE *pin, CK_ULONG pin_len, CK_ULONG retry_counter, CK_BYTE to_be_changed)
+{
+    (void)retry_counter;
+    (void)to_be_changed;
+    CK_RV rv = pin_len < policies[0][0] || pin_len > policies[0][1] ? CKR_PIN_LEN_RANGE : CKR_OK;
+    CK_ULONG run = 1;
+    for (CK_ULONG i = 1; rv == CKR_OK && i < pin_len; i++) {
+        int ascending = pin[i] >= '1' && pin[i] <= '9' && pin[i - 1] == pin[i] - 1;
+        run = ascending ? run + 1 : 1;
+        if (run > policies[0][8])
+            rv = CKR_MAX_SEQUENCE;
+    }
+    if (rv == CKR_OK)
+        rv = init_pin(session, pin, pin_len);
+    if (rv != CKR_OK)
+        ETC_InitTokenFinal(session);
+    return rv;
 }
 
 /* Checks the admin PIN, sets the new one and clears the broken-admin state. */

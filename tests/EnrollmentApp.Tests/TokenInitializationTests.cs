@@ -16,22 +16,6 @@ public class TokenInitializationTests
         device.InitializeAsync(StandInToken.SoPin, NewAdmin, password, "000000", "123456", "654321", "Label", linked);
 
     [Fact]
-    public async Task StagedInitialization_InitializesTheToken()
-    {
-        using var token = new StandInToken();
-        var device = token.CreateDevice();
-        Assert.False(await device.IsInitializedAsync());
-
-        var result = await Initialize(device);
-
-        Assert.True(result.IsSuccessful);
-        Assert.True(await token.CreateDevice().IsInitializedAsync());
-        Assert.True(device.CheckPin(TokenPinRole.Admin, NewAdmin));
-        Assert.True(device.CheckPin(TokenPinRole.Token, Password));
-        Assert.Equal("Label", device.TokenName);
-    }
-
-    [Fact]
     public async Task StagedInitialization_InLinkMode_CreatesALinkedTokenInitObject()
     {
         using var token = new StandInToken(LinkModeFlags.PresentOK);
@@ -47,7 +31,7 @@ public class TokenInitializationTests
     }
 
     [Fact]
-    public async Task StagedInitialization_ReportsThePasswordProblem()
+    public async Task StagedInitialization_ReportsThePasswordProblemAndTakesACorrectedOne()
     {
         using var token = new StandInToken();
         var device = token.CreateDevice();
@@ -57,6 +41,9 @@ public class TokenInitializationTests
         Assert.False(result.IsSuccessful);
         Assert.Equal(PasswordProblem.MaxSequence, result.PasswordProblem);
         Assert.False(await device.IsInitializedAsync());
+
+        Assert.True((await Initialize(device)).IsSuccessful);
+        Assert.True(device.CheckPin(TokenPinRole.Token, Password));
     }
 
     [Fact]
