@@ -2,19 +2,11 @@
 // folder instead of asking where.
 namespace CommunityToolkit.Maui.Storage;
 
-public record FileSaverResult(string? FilePath, Exception? Exception)
-{
-    public bool IsSuccessful => Exception is null;
-}
+public record FileSaverResult(string? FilePath, Exception? Exception);
 
-public interface IFileSaver
+public class FileSaver
 {
-    Task<FileSaverResult> SaveAsync(string fileName, Stream stream, CancellationToken cancellationToken);
-}
-
-public class FileSaver : IFileSaver
-{
-    public static IFileSaver Default { get; } = new FileSaver();
+    public static FileSaver Default { get; } = new FileSaver();
 
     public async Task<FileSaverResult> SaveAsync(string fileName, Stream stream, CancellationToken cancellationToken)
     {

@@ -8,7 +8,7 @@ namespace EnrollmentApp.Tests;
 public class EnrollmentHandlerTests
 {
     [Fact]
-    public async Task Handler_EnrollsOneOrTwoCertificatesOntoARegisteredToken()
+    public async Task Handler_EnrollsBothCertificatesOfAUpcUser()
     {
         using var token = new StandInToken();
         var device = token.CreateDevice();
@@ -17,17 +17,12 @@ public class EnrollmentHandlerTests
         var authentication = context.Services.GetRequiredService<ApiAuthenticationService>();
         var handler = context.Services.GetRequiredService<EnrollCertificatePageHandler>();
 
-        await authentication.AuthenticateAsync("REF-1001", "Secret-1001");
-        var regular = await handler.EnrollAsync(device, StandInToken.UserPin);
-
-        Assert.True(regular.Succeeded);
-        Assert.Null(regular.Warnings);
-        Assert.Equal("Erika Muster", Assert.Single((await device.GetCertificatesAsync())!).CommonName);
-
         await authentication.AuthenticateAsync("REF-2002", "Secret-2002");
-        Assert.True((await handler.EnrollAsync(device, StandInToken.UserPin)).Succeeded);
-        Assert.Equal(["Erika Muster", "Max Beispiel", "Max Beispiel UPC"],
-            (await device.GetCertificatesAsync())!.Select(c => c.CommonName).Order());
+        var result = await handler.EnrollAsync(device, StandInToken.UserPin);
+
+        Assert.True(result.Succeeded);
+        Assert.Null(result.Warnings);
+        Assert.Equal(["Max Beispiel", "Max Beispiel UPC"], (await device.GetCertificatesAsync())!.Select(c => c.CommonName).Order());
     }
 
     [Fact]

@@ -41,7 +41,7 @@ public class TextsTests
         Assert.Contains("Neues Admin-Passwort", context.RenderPage<InitTokenPage>(state).Markup);
         Assert.Contains("Angemeldet als Erika Muster", context.RenderPage<EnrollCertificatePage>(state).Markup);
         Assert.Contains("Protokollordner öffnen", context.RenderPage<OptionsPage>(state).Markup);
-        Assert.Equal("Schließen", context.Services.GetRequiredService<MudLocalizer>()["MudDialog_Close"].Value);
+        Assert.Equal("Schließen", context.Services.GetRequiredService<MudLocalizer>()["MudSnackbar_Close"].Value);
         Assert.Empty(context.MissingTexts);
     }
 }

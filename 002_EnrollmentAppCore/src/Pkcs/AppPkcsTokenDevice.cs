@@ -168,7 +168,7 @@ public class AppPkcsTokenDevice
                 {
                     factory.Create(CKA.CKA_KEY_TYPE, CKK.CKK_RSA),
                     factory.Create(CKA.CKA_MODULUS, keyParameters.Modulus.ToByteArrayUnsigned()),
-                    factory.Create(CKA.CKA_PUBLIC_EXPONENT, keyParameters.Exponent.ToByteArrayUnsigned())
+                    factory.Create(CKA.CKA_PUBLIC_EXPONENT, keyParameters.Exponent.ToByteArray())
                 };
                 break;
             case ECKeyParameters:
