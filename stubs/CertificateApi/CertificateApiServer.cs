@@ -64,6 +64,12 @@ public static class CertificateApiServer
             sessions.TryGetValue(request.Headers["UserAccessToken"].ToString(), out var session)
             && session.Secret == request.Headers["UserSecret"] ? session.User : null;
 
+        // The enrollment calls answer only a signed-in user whose request is not done yet, as /login does.
+        IResult ForOpenRequest(HttpRequest request, Func<ApiUser, IResult> answer) =>
+            SignedIn(request) is not { } user ? Answer(0, "USER_NOT_AUTHENTICATED")
+            : user.State == "done" ? Answer(0, "CERTIFICATE_ALREADY_CREATED")
+            : answer(user);
+
         app.MapPost("/login", (JsonObject body) =>
         {
             var user = users.FirstOrDefault(u => u.Reference == (string?)body["reference"]);
@@ -95,41 +101,31 @@ public static class CertificateApiServer
         });
 
         app.MapGet("/getCsrData", (HttpRequest request) =>
-            SignedIn(request) is { } user ? Answer(1, "CSR_DATA", user.Csr[0]) : Answer(0, "USER_NOT_AUTHENTICATED"));
+            ForOpenRequest(request, user => Answer(1, "CSR_DATA", user.Csr[0])));
 
-        app.MapGet("/getCsrDataUPC", (HttpRequest request) =>
-        {
-            if (SignedIn(request) is not { } user)
-                return Answer(0, "USER_NOT_AUTHENTICATED");
-            return user.Upc ? Answer(1, "CSR_DATA", new { csr1 = user.Csr[0], csr2 = user.Csr[1] }) : Answer(0, "UPC_NOT_ENABLED");
-        });
+        app.MapGet("/getCsrDataUPC", (HttpRequest request) => ForOpenRequest(request, user =>
+            user.Upc ? Answer(1, "CSR_DATA", new { csr1 = user.Csr[0], csr2 = user.Csr[1] }) : Answer(0, "UPC_NOT_ENABLED")));
 
-        app.MapPost("/generateCertificate", (HttpRequest request, JsonObject body) =>
+        app.MapPost("/generateCertificate", (HttpRequest request, JsonObject body) => ForOpenRequest(request, user =>
         {
-            if (SignedIn(request) is not { } user)
-                return Answer(0, "USER_NOT_AUTHENTICATED");
             var certificate = Sign(ca, (string?)body["CSR"]);
             return certificate is null ? Answer(0, "INVALID_CSR") : Answer(1, "CERTIFICATE_CREATED", certificate);
-        });
+        }));
 
-        app.MapPost("/generateCertificateUPC", (HttpRequest request, JsonObject body) =>
+        app.MapPost("/generateCertificateUPC", (HttpRequest request, JsonObject body) => ForOpenRequest(request, user =>
         {
-            if (SignedIn(request) is not { } user)
-                return Answer(0, "USER_NOT_AUTHENTICATED");
             var certificate1 = Sign(ca, (string?)body["CSR1"]);
             var certificate2 = Sign(ca, (string?)body["CSR2"]);
             return certificate1 is null || certificate2 is null
                 ? Answer(0, "INVALID_CSR")
                 : Answer(1, "CERTIFICATE_CREATED", new { certificate1, certificate2 });
-        });
+        }));
 
-        app.MapGet("/updateDatabase", (HttpRequest request) =>
+        app.MapGet("/updateDatabase", (HttpRequest request) => ForOpenRequest(request, user =>
         {
-            if (SignedIn(request) is not { } user)
-                return Answer(0, "USER_NOT_AUTHENTICATED");
             user.State = "done";
             return Answer(1, "DATABASE_UPDATED", new { request_state = user.State });
-        });
+        }));
 
         return app;
     }

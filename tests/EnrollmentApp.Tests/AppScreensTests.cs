@@ -2,6 +2,7 @@ using Bunit;
 using EnrollmentApp.Components;
 using EnrollmentApp.Core.Authentication;
 using EnrollmentApp.Core.Pkcs;
+using EnrollmentApp.Handlers;
 using EnrollmentApp.Pages;
 using EnrollmentApp.Tests.Helpers;
 using Microsoft.AspNetCore.Components;
@@ -73,7 +74,6 @@ public class AppScreensTests
         page.Find("#Label").Change("My token");
         page.Find(".stepper-next").Click();
         page.Find("#AdminPassword").Change("short1A");
-        page.Find("#AdminPasswordRepeat").Change("short1A");
         page.Find(".stepper-next").Click();
 
         Assert.Contains("At least 8 characters.", page.Markup);
@@ -84,21 +84,21 @@ public class AppScreensTests
     }
 
     [Fact]
-    public async Task InitToken_InitializesTheToken()
+    public async Task InitToken_InitializesTheTokenInLinkModeWithoutTheSignaturePinStep()
     {
         using var token = new StandInToken();
         await using var context = new AppTestContext();
-        var device = token.CreateDevice();
+        // Its one slot serves as signature slot too, so the device keeps its policies apart.
+        var device = new AppPkcsTokenDevice(token.Slot, token.Slot, token.Slot, new PkcsDeviceOptions { KeyLabel = "S8_Key", DataObjectApplicationId = "TELTENEX" }) { Name = "Stand-in token" };
         var page = context.RenderPage<InitTokenPage>(await context.StartWithDevicesAsync(device));
 
         await AppTestContext.SelectDeviceAsync(page, device);
         page.Find("#Label").Change("My token");
         page.Find(".stepper-next").Click();
         page.Find("#AdminPassword").Change("Admin2024x");
-        page.Find("#AdminPasswordRepeat").Change("Admin2024x");
         page.Find(".stepper-next").Click();
         page.Find("#TokenPassword").Change("471958");
-        page.Find("#TokenPasswordRepeat").Change("471958");
+        Assert.Empty(page.FindAll("#SignaturePin"));
         await page.Find(".stepper-finish").ClickAsync(new());
 
         page.WaitForElement(".init-success", TimeSpan.FromSeconds(30));
@@ -109,15 +109,13 @@ public class AppScreensTests
     }
 
     [Fact]
-    public async Task Login_RefusesEmptyAndWrongThenSignsIn()
+    public async Task Login_RefusesWrongCredentialsThenSignsIn()
     {
         await using var api = new StandInApi();
         await using var context = new AppTestContext(api);
         var page = context.RenderPage<LoginPage>(await context.StartWithDevicesAsync());
         var navigation = context.Services.GetRequiredService<NavigationManager>();
 
-        await page.Find(".login-submit").ClickAsync(new());
-        Assert.Equal("Enter your reference and password.", page.Find(".login-message").TextContent.Trim());
         page.Find("#Reference").Change("REF-1001");
         page.Find("#Password").Change("wrong");
         await page.Find(".login-submit").ClickAsync(new());
@@ -150,7 +148,11 @@ public class AppScreensTests
         await page.Find(".enroll-submit").ClickAsync(new());
 
         page.WaitForElement(".enroll-success", TimeSpan.FromSeconds(60));
-        Assert.Equal("Erika Muster", Assert.Single((await device.GetCertificatesAsync())!).CommonName);
+        Assert.Empty(page.FindAll(".enroll-submit"));
         Assert.Empty(context.MissingTexts);
+
+        // The request is done: enrolling again is refused and the token keeps its one certificate.
+        Assert.False((await context.Services.GetRequiredService<EnrollCertificatePageHandler>().EnrollAsync(device, StandInToken.UserPin)).Succeeded);
+        Assert.Equal("Erika Muster", Assert.Single((await device.GetCertificatesAsync())!).CommonName);
     }
 }

@@ -34,11 +34,12 @@ public class CertificatesPageTests
     [Fact]
     public async Task CertificatesPage_ListsExportsAndInstallsTheTokensCertificates()
     {
-        using var token = new StandInToken();
+        using var token = new StandInToken(tokens: 2);
         var device = token.CreateDevice();
+        var emptyDevice = token.CreateDevice(1);
         var certificate = await EnrollAsync(device);
         await using var context = new AppTestContext();
-        var page = context.RenderPage<OptionsPage>(await context.StartWithDevicesAsync(device));
+        var page = context.RenderPage<OptionsPage>(await context.StartWithDevicesAsync(device, emptyDevice));
         var snackbar = context.Services.GetRequiredService<ISnackbar>();
 
         await AppTestContext.SelectDeviceAsync(page, device);
@@ -64,6 +65,11 @@ public class CertificatesPageTests
 
         Assert.Equal(["The certificate was exported.", "The certificate was installed into your personal store."],
             snackbar.ShownSnackbars.Select(s => s.Message));
+
+        // Another token shows none of the first token's certificates.
+        await AppTestContext.SelectDeviceAsync(page, emptyDevice);
+        Assert.DoesNotContain("Erika Muster", page.Markup);
+        Assert.Contains("The token holds no certificates.", page.Markup);
         Assert.Empty(context.MissingTexts);
     }
 

@@ -34,16 +34,18 @@ public sealed class StandInToken : IDisposable
     private readonly string _folder = Directory.CreateTempSubdirectory("standin-token").FullName;
 
     public IPkcs11Library Library { get; }
-    public ISlot Slot { get; }
+    public IList<ISlot> Slots { get; }
+    public ISlot Slot => Slots[0];
 
-    public StandInToken(LinkModeFlags link = LinkModeFlags.NotPresent)
+    public StandInToken(LinkModeFlags link = LinkModeFlags.NotPresent, int tokens = 1)
     {
         Directory.CreateDirectory(Path.Combine(_folder, "tokens"));
         var config = Path.Combine(_folder, "softhsm2.conf");
         File.WriteAllText(config, $"directories.tokendir = {_folder}/tokens\nobjectstore.backend = file\nlog.level = ERROR\n");
         SetEnvironment("SOFTHSM2_CONF", config);
         SetEnvironment("TOKEN_STANDIN_LINK", ((ulong)link).ToString());
-        Run("softhsm2-util", $"--init-token --free --label Test --so-pin {SoPin} --pin {UserPin}");
+        for (var i = 0; i < tokens; i++)
+            Run("softhsm2-util", $"--init-token --free --label Test --so-pin {SoPin} --pin {UserPin}");
 
         var osInformation = new OSInformation { FriendlyName = "Linux", NativeULongSize = 8, StructPackingSize = 0 };
         var factories = new Pkcs11InteropFactories(
@@ -55,11 +57,11 @@ public sealed class StandInToken : IDisposable
             new Factories80.MechanismFactory(),
             new Factories80.MechanismParamsFactory());
         Library = factories.Pkcs11LibraryFactory.LoadPkcs11Library(factories, LibraryPath, AppType.MultiThreaded);
-        Slot = Library.GetSlotList(SlotsType.WithTokenPresent)[0];
+        Slots = Library.GetSlotList(SlotsType.WithTokenPresent);
     }
 
-    public AppPkcsTokenDevice CreateDevice() =>
-        new(Slot, null, Slot, new PkcsDeviceOptions { KeyLabel = "S8_Key", DataObjectApplicationId = "TELTENEX" }) { Name = "Stand-in token" };
+    public AppPkcsTokenDevice CreateDevice(int slot = 0) =>
+        new(Slots[slot], null, Slots[slot], new PkcsDeviceOptions { KeyLabel = "S8_Key", DataObjectApplicationId = "TELTENEX" }) { Name = "Stand-in token" };
 
     // Native code reads the process environment, which Environment.SetEnvironmentVariable leaves alone.
     [DllImport("libc", EntryPoint = "setenv")]

@@ -51,7 +51,7 @@ namespace EnrollmentApp.Pages
             SelectedDevice = device;
             if (device is not null)
             {
-                Certificates =  await device.GetCertificatesAsync();
+                Certificates =  await device.GetCertificatesAsync() ?? [];
                 if (Certificates is not null)
                 {
                     CertificateViews = [.. AsViewModels(Certificates)];
