@@ -80,7 +80,7 @@ static const CK_ULONG policies[2][11] = { { 6, 16, 2, 0, 0, 0, 0, 3, 3, 0, 0 }, 
 
 /* Login state as the caller sees it, and as SoftHSM holds it. A logout only ends the caller's user
    login: SoftHSM stays logged in, so handles of private objects stay valid as on the device, until
-   another PIN or role is given. */
+   another role logs in or a PIN is set. */
 static int logged_role = -1, backend_role = -1, open_sessions;
 static CK_BYTE known_pin[2][256];
 static CK_ULONG known_pin_len[2];
@@ -374,10 +374,11 @@ static CK_RV login(CK_ULONG session, CK_ULONG user_type, CK_BYTE *pin, CK_ULONG 
     if (logged_role >= 0)
         return CKR_USER_ALREADY_LOGGED_IN;
     CK_RV rv = CKR_OK;
+    int other_pin = known_pin_len[r] != len || memcmp(known_pin[r], pin, len) != 0;
     /* Logging SoftHSM out would drop its private key handles; a PIN other than the known one is wrong. */
-    if (backend_role == r && known_pin_len[r] && (known_pin_len[r] != len || memcmp(known_pin[r], pin, len) != 0))
+    if (backend_role == r && known_pin_len[r] && other_pin)
         rv = CKR_PIN_INCORRECT;
-    else if (backend_role != r || known_pin_len[r] != len || memcmp(known_pin[r], pin, len) != 0) {
+    else if (backend_role != r || other_pin) {
         if (backend_role >= 0)
             backend->fn[F_LOGOUT](session);
         backend_role = -1;
