@@ -78,10 +78,11 @@ static const CK_ULONG policy_ids[11] = { 0x80001202UL, 0x8000120FUL, 0x8000120AU
                                         0x8000120DUL, 0x80001214UL, 0x80001209UL, 0x80001216UL, 0x80001217UL, 0x80001203UL };
 static const CK_ULONG policies[2][11] = { { 6, 16, 2, 0, 0, 0, 0, 3, 3, 0, 0 }, { 6, 8, 2, 1, 1, 1, 0, 3, 3, 0, 0 } };
 
-/* Login state as the caller sees it, and as SoftHSM holds it. A logout only ends the caller's user
-   login: SoftHSM stays logged in, so handles of private objects stay valid as on the device, until
-   another role logs in or a PIN is set. */
+/* Login state as the caller sees it, and as SoftHSM holds it on backend_slot. A logout only ends the
+   caller's user login: SoftHSM stays logged in, so handles of private objects stay valid as on the
+   device, until another role logs in or a PIN is set. */
 static int logged_role = -1, backend_role = -1, open_sessions;
+static CK_ULONG backend_slot = UNAVAILABLE;
 static CK_BYTE known_pin[2][256];
 static CK_ULONG known_pin_len[2];
 
@@ -374,13 +375,16 @@ static CK_RV login(CK_ULONG session, CK_ULONG user_type, CK_BYTE *pin, CK_ULONG 
     if (logged_role >= 0)
         return CKR_USER_ALREADY_LOGGED_IN;
     CK_RV rv = CKR_OK;
+    CK_ULONG info[4] = { UNAVAILABLE }; /* CK_SESSION_INFO: slot id, state, flags, device error */
+    backend->fn[F_GETSESSIONINFO](session, info);
+    int other_slot = info[0] != backend_slot;
     int other_pin = known_pin_len[r] != len || memcmp(known_pin[r], pin, len) != 0;
-    /* Logging SoftHSM out would drop its private key handles; a PIN other than the known one is wrong. */
-    if (backend_role == r && known_pin_len[r] && other_pin)
+    /* Logging SoftHSM out would drop its private key handles; on the slot it is logged in on, a PIN
+       other than the known one is wrong. */
+    if (!other_slot && backend_role == r && known_pin_len[r] && other_pin)
         rv = CKR_PIN_INCORRECT;
-    else if (backend_role != r || other_pin) {
-        if (backend_role >= 0)
-            backend->fn[F_LOGOUT](session);
+    else if (other_slot || backend_role != r || other_pin) {
+        backend->fn[F_LOGOUT](session);
         backend_role = -1;
         rv = backend->fn[F_LOGIN](session, user_type, pin, len);
     }
@@ -389,6 +393,7 @@ static CK_RV login(CK_ULONG session, CK_ULONG user_type, CK_BYTE *pin, CK_ULONG 
     else if (rv == CKR_OK) {
         retries_left[r] = retries_max[r];
         logged_role = backend_role = r;
+        backend_slot = info[0];
         known_pin_len[r] = len < sizeof known_pin[r] ? len : 0;
         memcpy(known_pin[r], pin, known_pin_len[r]);
     }
