@@ -28,6 +28,7 @@ typedef struct { CK_BYTE major, minor; CK_FN fn[F_COUNT]; } CK_FUNCTION_LIST;
 #define CKR_PIN_LEN_RANGE 0xA2UL
 #define CKR_PIN_LOCKED 0xA4UL
 #define CKR_USER_ALREADY_LOGGED_IN 0x100UL
+#define CKR_USER_NOT_LOGGED_IN 0x101UL
 #define CKR_BUFFER_TOO_SMALL 0x150UL
 #define CKR_MAX_SEQUENCE 0x00800000UL /* vendor password problem: numeric sequence too long */
 #define CKA_CLASS 0x0UL
@@ -403,8 +404,10 @@ static CK_RV login(CK_ULONG session, CK_ULONG user_type, CK_BYTE *pin, CK_ULONG 
 
 static CK_RV logout(CK_ULONG session)
 {
-    /* As SoftHSM: a logout without a login is no error. An SO login, under which SoftHSM refuses
+    /* As the device: a logout without a login is refused. An SO login, under which SoftHSM refuses
        read-only sessions, ends in SoftHSM too. */
+    if (logged_role < 0)
+        return CKR_USER_NOT_LOGGED_IN;
     if (backend_role == role_index(CKU_SO) && backend->fn[F_LOGOUT](session) == CKR_OK)
         backend_role = -1;
     logged_role = -1;

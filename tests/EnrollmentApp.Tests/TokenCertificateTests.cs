@@ -39,6 +39,9 @@ public class TokenCertificateTests
         var san = request.CertificateExtensions.OfType<X509SubjectAlternativeNameExtension>().Single();
         Assert.Contains("erika@example.org", new AsnEncodedData(san.Oid, san.RawData).Format(false));
         Assert.Null(await device.GenerateTokenKeyPairAsync("wrong-pin", KeyPairType.RSA));
+        Assert.Null(await device.GenerateCsrPemAsync("wrong-pin", Properties, keyPair!));
+
+        Assert.Equal(KeyPairType.ECDSA, (await device.GenerateTokenKeyPairAsync(StandInToken.UserPin, KeyPairType.ECDSA))!.Type);
     }
 
     [Fact]
@@ -69,5 +72,11 @@ public class TokenCertificateTests
         session.Login(CKU.CKU_USER, StandInToken.UserPin);
         var keys = session.FindAllObjects([session.Factories.ObjectAttributeFactory.Create(CKA.CKA_KEY_TYPE, CKK.CKK_RSA)]);
         Assert.Empty(keys);
+        session.Logout();
+
+        using var ecKey = ECDsa.Create(ECCurve.NamedCurves.nistP256);
+        var ecCertificate = new CertificateRequest("CN=Erika Muster", ecKey, HashAlgorithmName.SHA256).CreateSelfSigned(DateTimeOffset.Now, DateTimeOffset.Now.AddDays(1));
+        var ecImported = await device.ImportCertificateAsync(StandInToken.UserPin, ecCertificate.RawData);
+        Assert.True(await device.DeleteCertificateAsync(ecImported!.Id, StandInToken.UserPin));
     }
 }

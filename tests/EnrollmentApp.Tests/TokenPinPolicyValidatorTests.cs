@@ -34,6 +34,8 @@ public class TokenPinPolicyValidatorTests
         Assert.Equal(PinPolicyValidationResult.NumericForbidden, _validator.Validate(Rule(p => p with { Numeric = forbidden }), "abc1"));
         Assert.Equal(PinPolicyValidationResult.SpecialRequired, _validator.Validate(Rule(p => p with { SpecialChars = mandatory }), "abc1"));
         Assert.Equal(PinPolicyValidationResult.SpecialForbidden, _validator.Validate(Rule(p => p with { SpecialChars = forbidden }), "abc€"));
+        Assert.Equal(PinPolicyValidationResult.SpecialForbidden, _validator.Validate(Rule(p => p with { SpecialChars = forbidden }), "abc!"));
+        Assert.Equal(PinPolicyValidationResult.Valid, _validator.Validate(Rule(p => p with { SpecialChars = mandatory }), "abc!"));
         Assert.Equal(PinPolicyValidationResult.Valid, _validator.Validate(
             new TokenPinPolicy { Uppercase = mandatory, Lowercase = mandatory, Numeric = mandatory, SpecialChars = mandatory }, "aB1€"));
     }

@@ -27,7 +27,7 @@ public class TokenStateTests
         Assert.True(requirements.LinkedPolicies);
         var policy = requirements.PinPolicies[TokenPinRole.Token];
         Assert.Equal(6, policy.MinLength);
-        Assert.Equal(16, policy.MaxLength);
+        Assert.Equal(8, policy.MaxLength);
         Assert.Equal(TokenPinPolicyRuleState.Mandatory, policy.Numeric);
         Assert.Equal(TokenPinPolicyRuleState.Forbidden, policy.Uppercase);
         Assert.Equal(3, policy.MaxSequence);
@@ -48,5 +48,8 @@ public class TokenStateTests
         Assert.Equal(before.AvailableRetries - 1, after!.AvailableRetries);
         // Without link mode the signature PIN's retries are those of the token password.
         Assert.Equal(after.AvailableRetries, (await device.GetPinRetriesAsync(TokenPinRole.DigitalSignaturePIN))!.AvailableRetries);
+        // Logs in and closes its session without a logout: the login must end with the last session.
+        Assert.False(await device.DeleteCertificateAsync([1], StandInToken.UserPin));
+        Assert.True(device.CheckPin(TokenPinRole.Token, StandInToken.UserPin));
     }
 }

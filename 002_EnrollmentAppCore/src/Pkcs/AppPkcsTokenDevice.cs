@@ -12,6 +12,7 @@ using Microsoft.Extensions.Logging;
 using Net.Pkcs11Interop.Common;
 using Net.Pkcs11Interop.HighLevelAPI;
 using Net.Pkcs11Interop.HighLevelAPI.Factories;
+using Org.BouncyCastle.Asn1.X9;
 using Org.BouncyCastle.Crypto;
 using Org.BouncyCastle.Crypto.Parameters;
 using Org.BouncyCastle.Security.Certificates;
@@ -128,6 +129,10 @@ public class AppPkcsTokenDevice
         {
             attributes.Add(factory.Create(CKA.CKA_MODULUS_BITS, 4096ul));
             attributes.Add(factory.Create(CKA.CKA_PUBLIC_EXPONENT, new byte[] { 1, 0, 1 }));
+        }
+        else if (keyType == CKK.CKK_EC)
+        {
+            attributes.Add(factory.Create(CKA.CKA_EC_PARAMS, X9ObjectIdentifiers.Prime256v1.GetEncoded()));
         }
 
         return attributes;
@@ -319,7 +324,7 @@ public class AppPkcsTokenDevice
         
         try
         {
-            var session = slot.OpenSession(SessionType.ReadWrite);
+            using var session = slot.OpenSession(SessionType.ReadWrite);
             session.Login(pkcs11Role, pin);
             session.LogoutAndRelease();
             Logger?.LogInformation("Pin check: correct");
@@ -391,6 +396,7 @@ public class AppPkcsTokenDevice
             
             return Task.FromResult<TokenKeyPair?>(new TokenKeyPair
             {
+                Type = keyPairType,
                 PublicKey = privateKeyHandle,
                 PrivateKey = publicKeyHandle
             });
@@ -401,9 +407,7 @@ public class AppPkcsTokenDevice
         }
         finally
         {
-            session?.Logout();
-            session?.CloseSession();
-            session?.Dispose();
+            session?.LogoutAndRelease();
         }
 
         return Task.FromResult<TokenKeyPair?>(null);
@@ -432,9 +436,7 @@ public class AppPkcsTokenDevice
         }
         finally
         {
-            session?.Logout();
-            session?.CloseSession();
-            session?.Dispose();
+            session?.LogoutAndRelease();
         }
     }
 
@@ -600,9 +602,9 @@ public class AppPkcsTokenDevice
             
             var certificateValue = GetAttribute(session, CKA.CKA_VALUE, certificateHandle);
             var blob = new X509Certificate(certificateValue.GetValueAsByteArray());
-            var rsaKeyParameters = (RsaKeyParameters)blob.GetPublicKey();
+            var publicKeyParameters = blob.GetPublicKey();
 
-            var keyPair = FindKeyPair(session, rsaKeyParameters);
+            var keyPair = FindKeyPair(session, publicKeyParameters);
             
             // Delete keys after certificate - cert carries public key
             session.DestroyObject(certificateHandle);
@@ -632,7 +634,7 @@ public class AppPkcsTokenDevice
         return new TokenPinPolicy
         {
             MinLength = policy1.MinLength < policy2.MinLength ? policy2.MinLength : policy1.MinLength,
-            MaxLength = policy1.MaxLength < policy2.MaxLength ? policy2.MaxLength : policy1.MaxLength,
+            MaxLength = policy1.MaxLength < policy2.MaxLength ? policy1.MaxLength : policy2.MaxLength,
             Numeric = policy1.Numeric == TokenPinPolicyRuleState.Mandatory ? policy1.Numeric : policy2.Numeric,
             NonAlphanumeric = policy1.NonAlphanumeric == TokenPinPolicyRuleState.Mandatory ? policy1.NonAlphanumeric : policy2.NonAlphanumeric,
             SpecialChars = policy1.SpecialChars == TokenPinPolicyRuleState.Mandatory ? policy1.SpecialChars : policy2.SpecialChars,
@@ -736,8 +738,12 @@ public class AppPkcsTokenDevice
                 roleToPolicyMapping.TryAdd(roleType.Value, policy);
             }
 
-            var userPolicy = roleToPolicyMapping[TokenPinRole.Token];
-            var digitalSignaturePolicy = roleToPolicyMapping[TokenPinRole.DigitalSignaturePIN];
+            if (!roleToPolicyMapping.TryGetValue(TokenPinRole.Token, out var userPolicy)
+                || !roleToPolicyMapping.TryGetValue(TokenPinRole.DigitalSignaturePIN, out var digitalSignaturePolicy))
+            {
+                Logger?.LogError("Could not find pin policy objects");
+                return null;
+            }
 
             if (!CanDoDigitalSignatureLogin)
             {
@@ -1029,6 +1035,11 @@ public class AppPkcsTokenDevice
 
             session = Slot.OpenSession(SessionType.ReadOnly);
             var pinPolicyHwFeature = session.FindAllObjects(filter).SingleOrDefault();
+            if (pinPolicyHwFeature is null)
+            {
+                Logger?.LogError("Could not find pin policy object for {PinRole}", role);
+                return Task.FromResult<TokenPinLimit?>(null);
+            }
             var attributeList = new List<ulong>(3)
             {
                 0x80001225, // Retries Available

@@ -43,10 +43,18 @@ namespace EnrollmentApp.Core.Pkcs
                 libraryResolver.GetIDPrimeLibraryFilePath(),
                 AppType.MultiThreaded);
 
-            TokenPkcs11 = _token.Pkcs11LibraryFactory.LoadPkcs11Library(
-                _token,
-                libraryResolver.GetTokenLibraryFilePath(),
-                AppType.MultiThreaded);
+            try
+            {
+                TokenPkcs11 = _token.Pkcs11LibraryFactory.LoadPkcs11Library(
+                    _token,
+                    libraryResolver.GetTokenLibraryFilePath(),
+                    AppType.MultiThreaded);
+            }
+            catch
+            {
+                IDPrimePkcs11.Dispose();
+                throw;
+            }
         }
 
         protected static bool IsDigitalSignatureSlot(ISlotInfo slotInfo)

@@ -42,6 +42,10 @@ public class TokenPinPolicyValidator
                 {
                     containsLowercase = true;
                 }
+                else if (!char.IsNumber(c))
+                {
+                    containsSpecial = true;
+                }
 
                 if (char.IsNumber(c))
                 {

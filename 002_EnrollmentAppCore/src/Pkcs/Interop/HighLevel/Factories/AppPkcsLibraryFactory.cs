@@ -51,22 +51,22 @@ public class AppPkcsLibraryFactory : IPkcs11LibraryFactory
         {
             if (_osInformation.StructPackingSize == 1)
             {
-                return new HighLevelPkcsLibrary41(factories, libraryPath, appType);
+                return new HighLevelPkcsLibrary41(factories, libraryPath, appType, initType);
             }
             else
             {
-                return new HighLevelPkcsLibrary40(factories, libraryPath, appType);
+                return new HighLevelPkcsLibrary40(factories, libraryPath, appType, initType);
             }
         }
         else if (_osInformation.NativeULongSize == 8)
         {
             if (_osInformation.StructPackingSize == 1)
             {
-                return new HighLevelPkcsLibrary81(factories, libraryPath, appType);
+                return new HighLevelPkcsLibrary81(factories, libraryPath, appType, initType);
             }
             else
             {
-                return new HighLevelPkcsLibrary80(factories, libraryPath, appType);
+                return new HighLevelPkcsLibrary80(factories, libraryPath, appType, initType);
             }
         }
         else

@@ -33,7 +33,7 @@ public class HighLevelPkcsLibrary40 : Pkcs11Library, IHighLevelPkcsLibrary
     {
         try
         {
-            var lowLevelLibrary = new LowLevelPkcsLibrary40(libraryPath);
+            var lowLevelLibrary = new LowLevelPkcsLibrary40(libraryPath, initType == InitType.WithFunctionList);
             LowLevelLibrary = lowLevelLibrary;
 
             _pkcs11Library = lowLevelLibrary;

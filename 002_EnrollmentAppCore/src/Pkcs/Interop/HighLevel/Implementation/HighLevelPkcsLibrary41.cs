@@ -33,7 +33,7 @@ public class HighLevelPkcsLibrary41 : Pkcs11Library, IHighLevelPkcsLibrary
     {
         try
         {
-            var lowLevelLibrary = new LowLevelPkcsLibrary41(libraryPath);
+            var lowLevelLibrary = new LowLevelPkcsLibrary41(libraryPath, initType == InitType.WithFunctionList);
             LowLevelLibrary = lowLevelLibrary;
 
             _pkcs11Library = lowLevelLibrary;

@@ -33,7 +33,7 @@ public class HighLevelPkcsLibrary80 : Pkcs11Library, IHighLevelPkcsLibrary
     {
         try
         {
-            var lowLevelLibrary = new LowLevelPkcsLibrary80(libraryPath);
+            var lowLevelLibrary = new LowLevelPkcsLibrary80(libraryPath, initType == InitType.WithFunctionList);
             LowLevelLibrary = lowLevelLibrary;
 
             _pkcs11Library = lowLevelLibrary;

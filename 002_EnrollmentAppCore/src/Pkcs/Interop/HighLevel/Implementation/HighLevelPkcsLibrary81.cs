@@ -33,7 +33,7 @@ public class HighLevelPkcsLibrary81 : Pkcs11Library, IHighLevelPkcsLibrary
     {
         try
         {
-            var lowLevelLibrary = new LowLevelPkcsLibrary81(libraryPath);
+            var lowLevelLibrary = new LowLevelPkcsLibrary81(libraryPath, initType == InitType.WithFunctionList);
             LowLevelLibrary = lowLevelLibrary;
 
             _pkcs11Library = lowLevelLibrary;

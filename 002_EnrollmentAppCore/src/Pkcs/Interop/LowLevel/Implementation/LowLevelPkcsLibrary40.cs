@@ -6,7 +6,7 @@ public class LowLevelPkcsLibrary40 : Net.Pkcs11Interop.LowLevelAPI40.Pkcs11Libra
 
     public TokenLibrary TokenLibrary { get; }
 
-    public LowLevelPkcsLibrary40(string libraryPath) : base(libraryPath)
+    public LowLevelPkcsLibrary40(string libraryPath, bool useGetFunctionList = true) : base(libraryPath, useGetFunctionList)
     {
         TokenLibrary = new TokenLibrary(_libraryHandle);
     }

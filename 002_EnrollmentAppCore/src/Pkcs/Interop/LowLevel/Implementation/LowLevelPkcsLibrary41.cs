@@ -6,7 +6,7 @@ public class LowLevelPkcsLibrary41 : Net.Pkcs11Interop.LowLevelAPI41.Pkcs11Libra
 
     public TokenLibrary TokenLibrary { get; }
 
-    public LowLevelPkcsLibrary41(string libraryPath) : base(libraryPath)
+    public LowLevelPkcsLibrary41(string libraryPath, bool useGetFunctionList = true) : base(libraryPath, useGetFunctionList)
     {
         TokenLibrary = new TokenLibrary(_libraryHandle);
     }

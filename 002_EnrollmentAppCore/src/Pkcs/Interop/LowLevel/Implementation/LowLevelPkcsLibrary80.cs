@@ -6,7 +6,7 @@ public class LowLevelPkcsLibrary80 : Net.Pkcs11Interop.LowLevelAPI80.Pkcs11Libra
 
     public TokenLibrary TokenLibrary { get; }
 
-    public LowLevelPkcsLibrary80(string libraryPath) : base(libraryPath)
+    public LowLevelPkcsLibrary80(string libraryPath, bool useGetFunctionList = true) : base(libraryPath, useGetFunctionList)
     {
         TokenLibrary = new TokenLibrary(_libraryHandle);
     }

@@ -6,7 +6,7 @@ public class LowLevelPkcsLibrary81 : Net.Pkcs11Interop.LowLevelAPI81.Pkcs11Libra
 
     public TokenLibrary TokenLibrary { get; }
 
-    public LowLevelPkcsLibrary81(string libraryPath) : base(libraryPath)
+    public LowLevelPkcsLibrary81(string libraryPath, bool useGetFunctionList = true) : base(libraryPath, useGetFunctionList)
     {
         TokenLibrary = new TokenLibrary(_libraryHandle);
     }
