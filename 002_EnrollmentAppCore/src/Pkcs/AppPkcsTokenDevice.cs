@@ -346,7 +346,7 @@ public class AppPkcsTokenDevice
             var filter = new List<IObjectAttribute>(2)
             {
                 factory.Create(CKA.CKA_CLASS, CKO.CKO_HW_FEATURE),
-                factory.Create(CKA.CKA_HW_FEATURE_TYPE, 0x80005002ul),
+                factory.Create(CKA.CKA_HW_FEATURE_TYPE, ETCKH.TOKEN_OBJECT),
             };
             var objectHandle = session.FindAllObjects(filter)?.FirstOrDefault();
 
@@ -358,7 +358,7 @@ public class AppPkcsTokenDevice
             
             var attributeList = new List<ulong>(1)
             {
-                0x80001161
+                ETCKA.ETCKA_IDP_CC_LINK
             };
             var linkFlagsAttribute = session.GetAttributeValue(objectHandle, attributeList)?.FirstOrDefault();
 
@@ -389,16 +389,16 @@ public class AppPkcsTokenDevice
             session = Slot.OpenSession(SessionType.ReadWrite);
             session.Login(CKU.CKU_USER, tokenPin);
             using var mechanism = Factories.MechanismFactory.Create(KeyGenerationMechanismMapping[keyPairType]);
-            var nonce = session.GenerateRandom(20);
+            var keyId = session.GenerateRandom(20);
             session.GenerateKeyPair(mechanism,
-                GetPublicKeyAttributes(nonce, keyPairType), GetPrivateKeyAttributes(nonce, keyPairType),
-                out var privateKeyHandle, out var publicKeyHandle);
+                GetPublicKeyAttributes(keyId, keyPairType), GetPrivateKeyAttributes(keyId, keyPairType),
+                out var publicKeyHandle, out var privateKeyHandle);
             
             return Task.FromResult<TokenKeyPair?>(new TokenKeyPair
             {
                 Type = keyPairType,
-                PublicKey = privateKeyHandle,
-                PrivateKey = publicKeyHandle
+                PublicKey = publicKeyHandle,
+                PrivateKey = privateKeyHandle
             });
         }
         catch (Exception e)
@@ -657,30 +657,30 @@ public class AppPkcsTokenDevice
             var filter = new List<IObjectAttribute>
             {
                 factory.Create(CKA.CKA_CLASS, CKO.CKO_HW_FEATURE),
-                factory.Create(CKA.CKA_HW_FEATURE_TYPE, 0x80005003ul),
+                factory.Create(CKA.CKA_HW_FEATURE_TYPE, ETCKH.PIN_POLICY),
             };
             var pinPoliciesHwFeatures = session.FindAllObjects(filter);
             var attributeList = new List<ulong>()
             {
-                0x80001219,
-                0x8000120F,
-                0x80001202,
-                0x8000120A,
-                0x8000120C,
-                0x8000120B,
-                0x8000120D,
-                0x80001214,
-                0x80001209,
-                0x80001216,
-                0x80001217,
-                0x80001203,
+                ETCKA.ETCKA_PIN_ROLE_ID,
+                ETCKA.ETCKA_PIN_MAX_LEN,
+                ETCKA.ETCKA_PIN_MIN_LEN,
+                ETCKA.ETCKA_PIN_NUMBERS,
+                ETCKA.ETCKA_PIN_LOWER_CASE,
+                ETCKA.ETCKA_PIN_UPPER_CASE,
+                ETCKA.ETCKA_PIN_SPECIAL,
+                ETCKA.ETCKA_PIN_NON_ALPHA,
+                ETCKA.ETCKA_PIN_MAX_REPEATED,
+                ETCKA.ETCKA_PIN_MAX_SEQUENCE,
+                ETCKA.ETCKA_PIN_MAX_ADJACENT,
+                ETCKA.ETCKA_PIN_MIX_CHARS,
             };
             var roleToPolicyMapping = new Dictionary<TokenPinRole, TokenPinPolicy>();
             foreach (var handle in pinPoliciesHwFeatures)
             {
                 
                 var attributes = session.GetAttributeValue(handle, attributeList);
-                var role = (ulong)0;
+                ulong role = 0;
                 var maxLength = 0;
                 var minLength = 0;
                 var numeric = TokenPinPolicyRuleState.Permitted;
@@ -696,25 +696,25 @@ public class AppPkcsTokenDevice
                 {
                     switch (attribute.Type)
                     {
-                        case 0x80001202: minLength = (int)attribute.GetValueAsUlong(); break;
-                        case 0x80001209: maxRepeated = (int)attribute.GetValueAsUlong(); break;
-                        case 0x8000120A: numeric = (TokenPinPolicyRuleState)attribute.GetValueAsUlong(); break;
-                        case 0x8000120B: upperCase = (TokenPinPolicyRuleState)attribute.GetValueAsUlong(); break;
-                        case 0x8000120C: lowerCase = (TokenPinPolicyRuleState)attribute.GetValueAsUlong(); break;
-                        case 0x8000120D: specialChars = (TokenPinPolicyRuleState)attribute.GetValueAsUlong(); break;
-                        case 0x8000120F: maxLength = (int)attribute.GetValueAsUlong(); break;
-                        case 0x80001214: nonAlphanumeric = (TokenPinPolicyRuleState)attribute.GetValueAsUlong(); break;
-                        case 0x80001216: maxSequences = (int)attribute.GetValueAsUlong(); break;
-                        case 0x80001217: maxAdjacent = (int)attribute.GetValueAsUlong(); break;
-                        case 0x80001219: role = attribute.GetValueAsUlong(); break;
+                        case ETCKA.ETCKA_PIN_MIN_LEN: minLength = (int)attribute.GetValueAsUlong(); break;
+                        case ETCKA.ETCKA_PIN_MAX_REPEATED: maxRepeated = (int)attribute.GetValueAsUlong(); break;
+                        case ETCKA.ETCKA_PIN_NUMBERS: numeric = (TokenPinPolicyRuleState)attribute.GetValueAsUlong(); break;
+                        case ETCKA.ETCKA_PIN_UPPER_CASE: upperCase = (TokenPinPolicyRuleState)attribute.GetValueAsUlong(); break;
+                        case ETCKA.ETCKA_PIN_LOWER_CASE: lowerCase = (TokenPinPolicyRuleState)attribute.GetValueAsUlong(); break;
+                        case ETCKA.ETCKA_PIN_SPECIAL: specialChars = (TokenPinPolicyRuleState)attribute.GetValueAsUlong(); break;
+                        case ETCKA.ETCKA_PIN_MAX_LEN: maxLength = (int)attribute.GetValueAsUlong(); break;
+                        case ETCKA.ETCKA_PIN_NON_ALPHA: nonAlphanumeric = (TokenPinPolicyRuleState)attribute.GetValueAsUlong(); break;
+                        case ETCKA.ETCKA_PIN_MAX_SEQUENCE: maxSequences = (int)attribute.GetValueAsUlong(); break;
+                        case ETCKA.ETCKA_PIN_MAX_ADJACENT: maxAdjacent = (int)attribute.GetValueAsUlong(); break;
+                        case ETCKA.ETCKA_PIN_ROLE_ID: role = attribute.GetValueAsUlong(); break;
                     }
                 }
                 
                 TokenPinRole? roleType = role switch
                 {
-                    0x00000001 or 0x80000000 => TokenPinRole.Token,
-                    0x80000002 => TokenPinRole.DigitalSignaturePIN,
-                    0x80000003 => TokenPinRole.DigitalSignaturePUK,
+                    (ulong)CKU.CKU_USER or ETCKU.ETCKU_ROLE_1 => TokenPinRole.Token,
+                    ETCKU.ETCKU_ROLE_3 => TokenPinRole.DigitalSignaturePIN,
+                    ETCKU.ETCKU_ROLE_4 => TokenPinRole.DigitalSignaturePUK,
                     _ => null
                 };
 
@@ -914,7 +914,7 @@ public class AppPkcsTokenDevice
             ReloadTokenInfo();
             
             if (IsPasswordProblem(e.RV))
-                return TokenInitializationResult.Fail((PasswordProblem)(ulong)e.RV);
+                return TokenInitializationResult.Fail((PasswordProblem)e.RV);
             
             return Enum.IsDefined(typeof(InitializationFailure), (int)e.RV)
                 ? TokenInitializationResult.Fail((InitializationFailure)(int)e.RV)
@@ -1018,10 +1018,10 @@ public class AppPkcsTokenDevice
         {
             var roleCode = role switch
             {
-                TokenPinRole.Token => 0x00000001ul,
-                TokenPinRole.Admin => 0x00000000ul,
-                TokenPinRole.DigitalSignaturePIN => isLinkMode ? 0x80000002ul : 0x00000001ul,
-                TokenPinRole.DigitalSignaturePUK => isLinkMode ? 0x80000003ul : 0x00000000ul,
+                TokenPinRole.Token => (ulong)CKU.CKU_USER,
+                TokenPinRole.Admin => (ulong)CKU.CKU_SO,
+                TokenPinRole.DigitalSignaturePIN => isLinkMode ? ETCKU.ETCKU_ROLE_3 : (ulong)CKU.CKU_USER,
+                TokenPinRole.DigitalSignaturePUK => isLinkMode ? ETCKU.ETCKU_ROLE_4 : (ulong)CKU.CKU_SO,
                 _ => throw new ArgumentException("Unknown role", nameof(role))
             };
             
@@ -1029,24 +1029,24 @@ public class AppPkcsTokenDevice
             var filter = new List<IObjectAttribute>(3)
             {
                 factory.Create(CKA.CKA_CLASS, CKO.CKO_HW_FEATURE),
-                factory.Create(CKA.CKA_HW_FEATURE_TYPE, 0x8000500Aul), // Pin Policy Type
-                factory.Create(0x80001219ul, roleCode), // Role
+                factory.Create(CKA.CKA_HW_FEATURE_TYPE, ETCKH.PIN_CONFIG),
+                factory.Create(ETCKA.ETCKA_PIN_ROLE_ID, roleCode),
             };
 
             session = Slot.OpenSession(SessionType.ReadOnly);
-            var pinPolicyHwFeature = session.FindAllObjects(filter).SingleOrDefault();
-            if (pinPolicyHwFeature is null)
+            var pinConfigHwFeature = session.FindAllObjects(filter).SingleOrDefault();
+            if (pinConfigHwFeature is null)
             {
                 Logger?.LogError("Could not find pin policy object for {PinRole}", role);
                 return Task.FromResult<TokenPinLimit?>(null);
             }
             var attributeList = new List<ulong>(3)
             {
-                0x80001225, // Retries Available
-                0x80001226, // Max Retries
-                0x80001227  // Max Retries Limit
+                ETCKA.ETCKA_PIN_RETRY,
+                ETCKA.ETCKA_PIN_RETRY_MAX,
+                ETCKA.ETCKA_PIN_RETRY_MAX_LIMIT
             };
-            var attributes = session.GetAttributeValue(pinPolicyHwFeature, attributeList);
+            var attributes = session.GetAttributeValue(pinConfigHwFeature, attributeList);
             
             var availableRetries = 0;
             var maxRetries = 0;
@@ -1056,9 +1056,9 @@ public class AppPkcsTokenDevice
             {
                 switch (attribute.Type)
                 {
-                    case 0x80001225: availableRetries = (int)attribute.GetValueAsUlong(); break;
-                    case 0x80001226: maxRetries = (int)attribute.GetValueAsUlong(); break;
-                    case 0x80001227: maxRetriesLimit = (int)attribute.GetValueAsUlong(); break;
+                    case ETCKA.ETCKA_PIN_RETRY: availableRetries = (int)attribute.GetValueAsUlong(); break;
+                    case ETCKA.ETCKA_PIN_RETRY_MAX: maxRetries = (int)attribute.GetValueAsUlong(); break;
+                    case ETCKA.ETCKA_PIN_RETRY_MAX_LIMIT: maxRetriesLimit = (int)attribute.GetValueAsUlong(); break;
                 }
             }
             return Task.FromResult<TokenPinLimit?>(new TokenPinLimit

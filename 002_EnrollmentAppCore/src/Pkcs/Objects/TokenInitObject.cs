@@ -21,7 +21,7 @@ namespace EnrollmentApp.Core.Pkcs.Objects
             var attributes = new List<IObjectAttribute>
             {
                 AttributeFactory.Create(CKA.CKA_CLASS, CKO.CKO_HW_FEATURE),
-                AttributeFactory.Create(CKA.CKA_HW_FEATURE_TYPE, (ulong)ETCKH.TOKEN_OBJECT),
+                AttributeFactory.Create(CKA.CKA_HW_FEATURE_TYPE, ETCKH.TOKEN_OBJECT),
                 AttributeFactory.Create(ETCKA.ETCKA_CC, SupportsLinkMode),
                 AttributeFactory.Create(ETCKA.ETCKA_IDP_CC_LINK, IsLinkMode),
             };
