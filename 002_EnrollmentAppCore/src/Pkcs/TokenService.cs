@@ -34,19 +34,19 @@ namespace EnrollmentApp.Core.Pkcs
             Logger = loggerFactory.CreateLogger<TokenService>();
             PlatformDetectionOverride.OverridePlatform(OSInformation.DetectOperatingSystem());
 
-            var _pin = PkcsInteropFactories.Create();
-            var _token = ExtendedPkcsInteropFactories.Create();
+            var idPrimeFactories = PkcsInteropFactories.Create();
+            var tokenFactories = ExtendedPkcsInteropFactories.Create();
 
             // MultiThreaded tells each library it may be called from several threads.
-            IDPrimePkcs11 = _pin.Pkcs11LibraryFactory.LoadPkcs11Library(
-                _pin,
+            IDPrimePkcs11 = idPrimeFactories.Pkcs11LibraryFactory.LoadPkcs11Library(
+                idPrimeFactories,
                 libraryResolver.GetIDPrimeLibraryFilePath(),
                 AppType.MultiThreaded);
 
             try
             {
-                TokenPkcs11 = _token.Pkcs11LibraryFactory.LoadPkcs11Library(
-                    _token,
+                TokenPkcs11 = tokenFactories.Pkcs11LibraryFactory.LoadPkcs11Library(
+                    tokenFactories,
                     libraryResolver.GetTokenLibraryFilePath(),
                     AppType.MultiThreaded);
             }
@@ -125,9 +125,9 @@ namespace EnrollmentApp.Core.Pkcs
             {
                 // Should only be present on index 0 or 1 when iterating through `devices`
                 ISlotInfo? tokenSlotInfo = null;
-                ISlot? digitalSignatureCert = null;
-                ISlot? generalCertSlot = null;
-                ISlot? generalCert = null;
+                ISlot? digitalSignatureSlot = null;
+                ISlot? tokenSlot = null;
+                ISlot? generalSlot = null;
 
                 // If a group has several signature or general slots, the last one of each kind is
                 // kept.
@@ -138,13 +138,13 @@ namespace EnrollmentApp.Core.Pkcs
                     {
                         if (IsDigitalSignatureSlot(slotInfo))
                         {
-                            digitalSignatureCert = slot;
+                            digitalSignatureSlot = slot;
                             slot.GetTokenInfo();
                         }
                         else
                         {
                             tokenSlotInfo = slotInfo;
-                            generalCertSlot = slot;
+                            tokenSlot = slot;
                         }
                     }
                 }
@@ -153,13 +153,13 @@ namespace EnrollmentApp.Core.Pkcs
                 // example, IDPrime slot 3 with serial "S" pairs only with general slot 3 under
                 // "S".
                 if (generalDevices.TryGetValue(devices.Key, out var group) 
-                    && generalCertSlot is not null)
+                    && tokenSlot is not null)
                 {
                     foreach (var item in group)
                     {
-                        if (item.SlotId == generalCertSlot?.SlotId)
+                        if (item.SlotId == tokenSlot?.SlotId)
                         {
-                            generalCert = item;
+                            generalSlot = item;
                             break;
                         }
                     }
@@ -167,12 +167,12 @@ namespace EnrollmentApp.Core.Pkcs
 
                 // A device is built only when the general slot is found in both libraries. The
                 // signature slot may still be null and is passed on as null.
-                if (generalCertSlot is not null && generalCert is not null)
+                if (tokenSlot is not null && generalSlot is not null)
                 {
                     // This should never be null since it is already checked for
                     // when iterating
-                    if (digitalSignatureCert is null)
-                        generalCertSlot!.GetTokenInfo();
+                    if (digitalSignatureSlot is null)
+                        tokenSlot!.GetTokenInfo();
 
                     var logger = _loggerFactory.CreateLogger<AppPkcsTokenDevice>();
                     // Each device gets its own options instance and logger.
@@ -180,7 +180,7 @@ namespace EnrollmentApp.Core.Pkcs
                     Logger.LogInformation("Found device: {DeviceName}", tokenSlotInfo?.SlotDescription ?? "Unknown");
 
                     // An IDPrime device is NOT a failure if it cannot be found
-                    var device = new AppPkcsTokenDevice(generalCertSlot!, digitalSignatureCert, generalCert!, options, logger)
+                    var device = new AppPkcsTokenDevice(tokenSlot!, digitalSignatureSlot, generalSlot!, options, logger)
                     {
                         
                         Name = tokenSlotInfo!.SlotDescription,
