@@ -1,7 +1,3 @@
-using System.Buffers;
-using System.Buffers.Binary;
-using System.Runtime.Intrinsics.X86;
-
 namespace EnrollmentApp.Core.Pkcs;
 
 public enum KeyPairType

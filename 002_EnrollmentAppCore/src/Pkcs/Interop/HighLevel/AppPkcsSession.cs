@@ -187,7 +187,7 @@ namespace EnrollmentApp.Core.Pkcs.Interop.HighLevel
 		/// </summary>
 		public void Dispose()
 		{
-			((IDisposable)Session).Dispose();
+			Session.Dispose();
 		}
 
 		public byte[] Encrypt(IMechanism mechanism, IObjectHandle keyHandle, byte[] data)

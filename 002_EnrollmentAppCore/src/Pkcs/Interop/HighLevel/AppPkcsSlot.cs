@@ -44,14 +44,12 @@ namespace EnrollmentApp.Core.Pkcs.Interop.HighLevel
 				throw new Pkcs11Exception("ETC_InitTokenInit", rv);
 			}
 
-			// Built from the raw handle as a plain library session, not an AppPkcsSession.
-			ISession session = (ISession)Factories.SessionFactory.Create(Factories, LowLevelLibrary, sessionId);
-			ExtendedInitializationContext context = new ExtendedInitializationContext()
+			// Built from the raw handle by the slot's own session factory.
+			ISession session = Factories.SessionFactory.Create(Factories, LowLevelLibrary, sessionId);
+			return new ExtendedInitializationContext()
 			{
 				Session = session
 			};
-
-			return context;
 		}
 
 		public void ExtendedInitPin(ExtendedInitializationContext context, string pin, ulong retryCount)
