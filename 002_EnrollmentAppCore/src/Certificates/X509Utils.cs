@@ -13,7 +13,7 @@ public class X509Utils
     /// <summary>
     /// The subject key identifier OID.
     /// </summary>
-    public static readonly DerObjectIdentifier SubjectKeyIdentifierOid = new DerObjectIdentifier("2.5.29.14");
+    public static readonly DerObjectIdentifier SubjectKeyIdentifierOid = X509Extensions.SubjectKeyIdentifier;
 
     /// <summary>
     /// Retrieves the specified certificate's key identifier.
@@ -47,8 +47,7 @@ public class X509Utils
         int keyUsageInt = 0;
         for (int i = 0; i < keyUsage.Length; i++)
         {
-            bool keyUsageFlag = keyUsage[i];
-            if (!keyUsageFlag)
+            if (!keyUsage[i])
                 continue;
             
             switch (i)

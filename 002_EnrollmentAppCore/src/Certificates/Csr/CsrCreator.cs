@@ -31,7 +31,7 @@ namespace EnrollmentApp.Core.Certificates.Csr
         {
             var attributes = _session.GetAttributeValue(publicKey, _publicKeyAttributes);
 
-            var exponents = BigInteger.Zero;
+            var exponent = BigInteger.Zero;
             var modulus = BigInteger.Zero;
             foreach (var attr in attributes)
             {
@@ -41,12 +41,12 @@ namespace EnrollmentApp.Core.Certificates.Csr
                         modulus = new BigInteger(1, attr.GetValueAsByteArray());
                         break;
                     case (ulong)CKA.CKA_PUBLIC_EXPONENT:
-                        exponents = new BigInteger(1, attr.GetValueAsByteArray());
+                        exponent = new BigInteger(1, attr.GetValueAsByteArray());
                         break;
                 }
             }
 
-            return new RsaKeyParameters(false, modulus, exponents);
+            return new RsaKeyParameters(false, modulus, exponent);
         }
 
         protected void AddDefaultExtensions(X509ExtensionsGenerator generator, CsrProperties creationOptions)
@@ -56,8 +56,8 @@ namespace EnrollmentApp.Core.Certificates.Csr
             
             if (creationOptions.EmailSAN != null)
             {
-                var ski = new DerSequence(new GeneralName(1, creationOptions.EmailSAN));
-                generator.AddExtension(X509Extensions.SubjectAlternativeName, false, ski);
+                var san = new DerSequence(new GeneralName(GeneralName.Rfc822Name, creationOptions.EmailSAN));
+                generator.AddExtension(X509Extensions.SubjectAlternativeName, false, san);
             }
         }
 
@@ -105,21 +105,11 @@ namespace EnrollmentApp.Core.Certificates.Csr
 
             var dataToSign = pkcs10Request.GetDataToSign();
 
-            byte[] signature;
-            try
-            {
-                signature = _session.Sign(_mechanism, _keyPair.PrivateKey, dataToSign);
-            }
-            catch (Pkcs11Exception)
-            {
-                throw;
-            }
+            byte[] signature = _session.Sign(_mechanism, _keyPair.PrivateKey, dataToSign);
 
             pkcs10Request.SignRequest(signature);
 
-            var csr = PemEncoder.Encode(PemTypes.CertificateRequest, pkcs10Request.GetDerEncoded());
-
-            return csr;
+            return PemEncoder.Encode(PemTypes.CertificateRequest, pkcs10Request.GetDerEncoded());
         }
     }
 }
