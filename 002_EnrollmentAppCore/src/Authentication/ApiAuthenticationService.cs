@@ -46,23 +46,23 @@ namespace EnrollmentApp.Core.Authentication
             {
                 switch (userLoginResponse.Code)
                 {
-                    case "WRONG_MAIL_OR_PW":
+                    case LocalCertificateResponseCodes.WrongCredentials:
                         _logger.LogWarning("User entered wrong credentials");
                         return AuthenticationResult.WrongCredentials;
                     
-                    case "REQUEST_NOT_FOUND":
+                    case LocalCertificateResponseCodes.RequestNotFound:
                         _logger.LogWarning("The request does not exist");
                         return AuthenticationResult.WrongCredentials;
 
-                    case "USER_NOT_FOUND":
+                    case LocalCertificateResponseCodes.UserNotFound:
                         _logger.LogWarning("The request does not contain a user");
                         return AuthenticationResult.WrongCredentials;
 
-                    case "REFERENCE_EXPIRED":
+                    case LocalCertificateResponseCodes.ReferenceExpired:
                         _logger.LogWarning("The credentials have expired");
                         return AuthenticationResult.CredentialsExpired;
                     
-                    case "CERTIFICATE_ALREADY_CREATED":
+                    case LocalCertificateResponseCodes.CertificateAlreadyCreated:
                         _logger.LogWarning("Cannot login because associated certificate has already been created");
                         return AuthenticationResult.CredentialsExpired;
 

@@ -1,4 +1,5 @@
 using System;
+using System.Security.Claims;
 using System.Threading.Tasks;
 using Microsoft.Extensions.Logging;
 using EnrollmentApp.Core.Models;
@@ -30,27 +31,27 @@ namespace EnrollmentApp.Core.Authentication
             {
                 switch (claim.Type)
                 {
-                    case "http://schemas.xmlsoap.org/ws/2005/05/identity/claims/givenname":
+                    case ClaimTypes.GivenName:
                         appUser.FirstName = claim.Value;
                         break;
 
-                    case "http://schemas.xmlsoap.org/ws/2005/05/identity/claims/surname":
+                    case ClaimTypes.Surname:
                         appUser.LastName = claim.Value;
                         break;
 
-                    case "http://schemas.xmlsoap.org/ws/2005/05/identity/claims/emailaddress":
+                    case ClaimTypes.Email:
                         appUser.Email = claim.Value;
                         break;
 
-                    case "ua_token":
+                    case AppClaimTypes.AccessToken:
                         appUser.AccessToken = claim.Value;
                         break;
 
-                    case "secret":
+                    case AppClaimTypes.Secret:
                         appUser.UserSecret = claim.Value;
                         break;
 
-                    case "upc":
+                    case AppClaimTypes.Upc:
                         if (!Boolean.TryParse(claim.Value, out var isUpc))
                         {
                             throw new InvalidOperationException("Corrupted user.");

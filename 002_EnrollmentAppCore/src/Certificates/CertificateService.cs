@@ -392,7 +392,7 @@ public class LocalCertificateService
             return null;
         }
 
-        if (updateDbResponse.Status != 1 || updateDbResponse.Data?.RequestState != "done")
+        if (updateDbResponse.Status != 1 || updateDbResponse.Data?.RequestState != LocalCertificateRequestStates.Done)
         {
             _logger.LogError("Failed to update database after creating the certificate - Code: {Code}", updateDbResponse.Code);
             return null;
