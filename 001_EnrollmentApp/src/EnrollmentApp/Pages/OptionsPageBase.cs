@@ -138,7 +138,7 @@ namespace EnrollmentApp.Pages
             SnackbarService.Add(message, Severity.Success);
         }
 
-        protected async Task<(bool Canceld, string? Pin)> AskPin(string title)
+        protected async Task<(bool Canceled, string? Pin)> AskPin(string title)
         {
             var pinDialog = DialogService.Show<TokenLoginDialog>(title, GlobalDialogOptions.Modal);
             var result = await pinDialog.Result;
@@ -198,8 +198,8 @@ namespace EnrollmentApp.Pages
                 return;
             }
 
-            (bool canceld, string? pin) = await AskPin(SharedLocalizer["Dialog_TokenLogin_Title"]);
-            if (canceld)
+            (bool canceled, string? pin) = await AskPin(SharedLocalizer["Dialog_TokenLogin_Title"]);
+            if (canceled)
             {
                 return;
             }
@@ -231,9 +231,9 @@ namespace EnrollmentApp.Pages
             }
 
             byte[] rawData = cert.GetEncoded();
-            using var storeCertficiate = new X509Certificate2(rawData);
+            using var storeCertificate = new X509Certificate2(rawData);
 
-            bool success = await CertificateService.StoreCertificateAsync(storeCertficiate);
+            bool success = await CertificateService.StoreCertificateAsync(storeCertificate);
             if (!success)
             {
                 SetError(Localizer["Certificate_Exception_Install"]);
@@ -269,8 +269,8 @@ namespace EnrollmentApp.Pages
                 return;
             }
 
-            (bool canceld, string? pin) = await AskPin(SharedLocalizer["Dialog_TokenLogin_Title"]);
-            if (canceld)
+            (bool canceled, string? pin) = await AskPin(SharedLocalizer["Dialog_TokenLogin_Title"]);
+            if (canceled)
             {
                 return;
             }
@@ -297,7 +297,7 @@ namespace EnrollmentApp.Pages
                 SubjectDN = new X509Name(dnValues, dnValuesAssignment),
                 KeyUsage = KeyUsageConverter.FromSeparatedString('|', "CERT_DIGITAL_SIGNATURE_KEY_USAGE,CERT_NON_REPUDIATION_KEY_USAGE")
             };
-            var csr = await SelectedDevice.GenerateCsrPemAsync(pin!, properties, tokenKeyPair);
+            await SelectedDevice.GenerateCsrPemAsync(pin!, properties, tokenKeyPair);
         }
     }
 }
