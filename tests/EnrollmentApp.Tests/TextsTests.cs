@@ -15,7 +15,7 @@ public class TextsTests
     [Fact]
     public void EveryTextHasAGermanTranslation()
     {
-        var folder = Path.Combine(StandInToken.RepositoryRoot, "001_EnrollmentApp", "src", "EnrollmentApp", "Resources");
+        var folder = Path.Combine(StandInToken.RepositoryRoot, "src", "EnrollmentApp", "Resources");
         static string[] Keys(string file) => [.. XDocument.Load(file).Root!.Elements("data").Select(d => (string)d.Attribute("name")!).Order()];
 
         var neutral = Directory.GetFiles(folder, "*.resx").Where(f => !f.EndsWith(".de.resx")).ToList();
